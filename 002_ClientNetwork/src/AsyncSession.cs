@@ -281,6 +281,7 @@ namespace ClientNetwork
 					DisConnect();
 				}
 				m_kSendQueue.Dequeue(iSentBytes);
+				Send();
 			}
 			catch (SocketException)
 			{

@@ -371,6 +371,13 @@ namespace ClientNetwork
 		// GUI나 외부에서 호출하지 않는다.
 		private bool Header_decrypt(byte[] low_buffer)
 		{
+			int		output_size = 0;
+
+			if (false == _descrypt.decrypt(low_buffer, _buffer.get_read_pos(), Constants.PacketheaderSize,
+											low_buffer, _buffer.get_read_pos(), out output_size) || output_size != Constants.PacketheaderSize)
+			{
+				throw new Exception("decrypt fail");
+			}
 			return true;
 		}
 
