@@ -41,10 +41,10 @@ namespace ClientNetwork
 				return ((Packet_HEADER*)packet)->_Header.protocol;
 			}
 		}
-		internal void set_data(byte[] data, int offset, int size)
+		internal void set_data(byte[] packet)
 		{
-			System.Buffer.BlockCopy(data, offset, _buffer, 0, size);
-			_size = size;
+			System.Buffer.BlockCopy(packet, 0, _buffer, 0, packet.Length);
+			_size = packet.Length;
 		}
 	}
 

@@ -36,7 +36,7 @@ namespace ClientNetwork
 					return false;
 				}
 			}
-			packetrecv.set_data(packet, 0, packet.Length);
+			packetrecv.set_data(packet);
 			return true;
 		}
 		public void Clear()
