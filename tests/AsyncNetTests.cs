@@ -53,11 +53,19 @@ namespace ClientNetwork.Tests
 		}
 
 		[Fact]
-		public void Pool_sessions_connect()
+		public void Pool_sessions_connect_and_a_refused_one_is_closed()
 		{
 			Echo(2);
 			AsyncNet net = Pool(2);
 			Assert.Equal(2, net.GetSessionCount());
+
+			listener.Stop();
+			AsyncNet refused = new AsyncNet();
+			refused.Init(1);
+			refused.SetSessionInfo(0, 4, Parse, closed.Enqueue);
+			refused.GetSession(0).Connect("127.0.0.1", TestNet.Port(listener));
+			Assert.True(TestNet.WaitFor(() => 1 == closed.Count));
+			Assert.Same(refused.GetSession(0), closed.Single());
 		}
 
 		[Fact]

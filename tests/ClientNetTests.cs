@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ClientNetwork;
 using Xunit;
 
@@ -20,7 +21,7 @@ namespace ClientNetwork.Tests
 
 			public Client(int port, IDescrypt descrypt = null)
 			{
-				Net.SetDebugCallBack(msg => { });
+				// no SetDebugCallBack: a debug callback is optional
 				Net.relpace_error_handler(Errors.Enqueue);
 				Assert.True(null == descrypt || Net.replace_descrypt(descrypt));
 				Assert.True(Net.Initialize("127.0.0.1", port, 4, sender => Successed.Set(), sender => Failed.Set(), sender => Disconnected.Set()));
@@ -121,6 +122,12 @@ namespace ClientNetwork.Tests
 			Thread.Sleep(300);
 			Assert.False(own.Disconnected.IsSet);
 			Assert.False(own.Net.Connected);
+
+			// a Disconnect that throws, here one before Connect, leaves the next one free to run on another thread
+			ClientNet never = new ClientNet();
+			Assert.True(never.Initialize("127.0.0.1", TestNet.Port(listener), 4, null, null, null));
+			Record.Exception(() => never.Disconnect(false));
+			Assert.True(Task.Run(() => never.Disconnect(true)).Wait(5000));
 		}
 
 		[Fact]

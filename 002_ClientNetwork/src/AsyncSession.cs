@@ -94,17 +94,17 @@ namespace ClientNetwork
 			try
 			{
 				m_Sock.Shutdown(SocketShutdown.Both);
-				m_Sock.Close();
-				m_kQueue.Clear();
-				m_kSendQueue.Clear();
-
-				if ( null != m_kClosedSessionFuncPtr )
-				{
-					m_kClosedSessionFuncPtr(this);
-				}
 			}
 			catch (SocketException)
 			{
+			}
+			m_Sock.Close();
+			m_kQueue.Clear();
+			m_kSendQueue.Clear();
+
+			if ( null != m_kClosedSessionFuncPtr )
+			{
+				m_kClosedSessionFuncPtr(this);
 			}
 		}
 
@@ -132,6 +132,14 @@ namespace ClientNetwork
 				{
 					Connect();
 				}
+				else
+				{
+					m_Sock.Close();
+					if ( null != m_kClosedSessionFuncPtr )
+					{
+						m_kClosedSessionFuncPtr(this);
+					}
+				}
 			}
 		}
 		
@@ -148,6 +156,7 @@ namespace ClientNetwork
 			}
 			catch (SocketException)
 			{
+				DisConnect();
 			}
 		}
 		// 수신이 완료 되면 콜백함수가 호출된다.
@@ -216,7 +225,7 @@ namespace ClientNetwork
 					DisConnect();
 				}
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
 				if ( !IsConnected() )
 				{

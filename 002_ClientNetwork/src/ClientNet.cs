@@ -76,14 +76,14 @@ namespace ClientNetwork
 				if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
 				{
 					remoteEP = new IPEndPoint(IPAddress.Parse(hostEntry.AddressList[i].ToString()), port);
-					debugCB(hostEntry.AddressList[i].ToString());
+					debugCB?.Invoke(hostEntry.AddressList[i].ToString());
 					_ipv6 = false;
 					break;
 				}
 				if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetworkV6)
 				{
 					remoteEP = new IPEndPoint(IPAddress.Parse(hostEntry.AddressList[i].ToString()), port);
-					debugCB(hostEntry.AddressList[i].ToString());
+					debugCB?.Invoke(hostEntry.AddressList[i].ToString());
 					_ipv6 = true;
 					break;
 				}
@@ -100,12 +100,12 @@ namespace ClientNetwork
 			if (false == _ipv6)
 			{
 				clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				debugCB("_ipv4");
+				debugCB?.Invoke("_ipv4");
 			}
 			else
 			{
 				clientSocket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
-				debugCB("_ipv6");
+				debugCB?.Invoke("_ipv6");
 			}
 			clientSocket.NoDelay = true;
 			AsyncCallback RunWorkerCompleted = new AsyncCallback(bwConnectorRunWorkerCompleted);
@@ -124,13 +124,20 @@ namespace ClientNetwork
 		public bool Disconnect(bool bSelf) // 명시적 연결 종료
 		{
 			Monitor.Enter(lockobj);
-			
-			if (true == bConnect)
+			try
 			{
-				if ( false == bSelf )
+				if (true == bConnect)
 				{
-					eDisconnected(clientSocket.Handle);
+					if ( false == bSelf )
+					{
+						eDisconnected(clientSocket.Handle);
+					}
 				}
+			}
+			catch (Exception)
+			{
+				Monitor.Exit(lockobj);
+				throw;
 			}
 
 			bConnect = false;
@@ -140,12 +147,12 @@ namespace ClientNetwork
 				try
 				{
 					clientSocket.Close();
-					bwReceiver.CancelAsync();
-					bwSender.CancelAsync();
+					bwReceiver?.CancelAsync();
+					bwSender?.CancelAsync();
 				}
 				catch (Exception e)
 				{
-					debugCB(e.Message);
+					debugCB?.Invoke(e.Message);
 					Monitor.Exit(lockobj);
 					eError(e.Message);
 					return false;
@@ -233,6 +240,7 @@ namespace ClientNetwork
 			bool	bResult = false;
 			try
 			{
+					clientSocket.EndConnect(ar);
 					networkStream = new NetworkStream(clientSocket);
 					
 					//sender redecl
@@ -295,7 +303,11 @@ namespace ClientNetwork
 					if (false == bResult)
 					{
 						_send_event.Reset();
-						continue;
+						if (false == _send_queue.FrontData(ref arrData, out iOffsetStart, out iSizeToSend))
+						{
+							continue;
+						}
+						_send_event.Set();
 					}
 					networkStream.Write(arrData, iOffsetStart, iSizeToSend);
 					networkStream.Flush();
