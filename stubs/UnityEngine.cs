@@ -1,5 +1,5 @@
 // Stand-in for the Unity game engine, which is not rebuilt here: it only declares the namespace
-// UnityEngine, so that the `using UnityEngine;` lines of 001_Obfuscator compile. No types in it.
+// UnityEngine, so that the `using UnityEngine;` lines of Obfuscator compile. No types in it.
 namespace UnityEngine
 {
 }
