@@ -95,7 +95,7 @@ namespace ClientNetwork
 			return (_queue.Initialize(queuesize) && _send_queue.Initialize(queuesize * 4));
 		}
 
-		public nint Connect()
+		public IntPtr Connect()
 		{
 			if (false == _ipv6)
 			{
