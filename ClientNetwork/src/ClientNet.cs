@@ -92,7 +92,7 @@ namespace ClientNetwork
 			eConnectingFailed = ehConnectingFailed;
 			eDisconnected = ehDisconnected;
 			bConnect = true;
-			return (_queue.Initialize(queuesize) && _send_queue.Initialize(queuesize * 4));
+			return (_queue.Initialize(queuesize) && _send_queue.Initialize(queuesize * SEND_QUEUE_SIZE_FACTOR));
 		}
 
 		public IntPtr Connect()
