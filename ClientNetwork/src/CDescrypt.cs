@@ -70,7 +70,7 @@ namespace ClientNetwork
 			// no encryption
 			if (crc_sum == get_hash_value(encrypted_data, encrypted_start_pos + ENCRYPT_INFO_SIZE, encrypted_size - ENCRYPT_INFO_SIZE)) 
 			{
-				data_size = (int)encrypted_size;
+				data_size = encrypted_size;
 				return true;
 			}
 

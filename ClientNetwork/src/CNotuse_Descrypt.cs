@@ -25,7 +25,7 @@ namespace ClientNetwork
 		public bool decrypt(byte[] encrypted_data, int encrypted_start_pos, int encrypted_size, byte[] data, int data_start_pos, out int data_size)
 		{
 			data = encrypted_data;
-			data_size = (int)encrypted_size;
+			data_size = encrypted_size;
 			return true;
 		}
 		#endregion

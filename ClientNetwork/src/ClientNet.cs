@@ -75,14 +75,14 @@ namespace ClientNetwork
 			{
 				if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetwork)
 				{
-					remoteEP = new IPEndPoint(IPAddress.Parse(hostEntry.AddressList[i].ToString()), port);
+					remoteEP = new IPEndPoint(hostEntry.AddressList[i], port);
 					debugCB?.Invoke(hostEntry.AddressList[i].ToString());
 					_ipv6 = false;
 					break;
 				}
 				if (hostEntry.AddressList[i].AddressFamily == AddressFamily.InterNetworkV6)
 				{
-					remoteEP = new IPEndPoint(IPAddress.Parse(hostEntry.AddressList[i].ToString()), port);
+					remoteEP = new IPEndPoint(hostEntry.AddressList[i], port);
 					debugCB?.Invoke(hostEntry.AddressList[i].ToString());
 					_ipv6 = true;
 					break;
